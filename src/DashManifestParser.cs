@@ -23,7 +23,7 @@ namespace YoutubeContentLinksExtractor {
 	
 			XmlNode periodNode = document.DocumentElement.FirstChild;
 
-			xmlContent = document.DocumentElement.InnerXml;
+			xmlContent = periodNode.OuterXml;
 			XmlSerializer serializer = new XmlSerializer(typeof(Period));
 			Period period;
 			using (TextReader stringReader = new StringReader(xmlContent))
@@ -33,8 +33,8 @@ namespace YoutubeContentLinksExtractor {
 				xrdr.Namespaces = false;
 				xrdr.XmlResolver = null;
 				try {
-					// Only the first element of the inner XML is read, so just the first period
-					// becomes the manifest; any later periods are ignored.
+					// Only the first period's own XML is read, so just the first period becomes
+					// the manifest; any later periods are ignored.
 					period = serializer.Deserialize(xrdr) as Period;
 					return new DashManifest(period);
 				}
