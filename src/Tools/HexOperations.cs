@@ -8,7 +8,7 @@ namespace YoutubeContentLinksExtractor.Tools
     {
         /// <summary>
         /// Returns false and leaves str as it was when the input is null or unescaping throws. The
-        /// '+' replacement runs after unescaping, so "a%2Bb+c" becomes "a b c".
+        /// '+' replacement runs before unescaping, so "a%2Bb+c" becomes "a+b c".
         /// </summary>
         public static bool fromUTF8toString(string hexCode, ref string str)
         {
@@ -18,8 +18,7 @@ namespace YoutubeContentLinksExtractor.Tools
             }
             try
             {
-                str = Uri.UnescapeDataString(hexCode);
-                str = str.Replace('+', ' ');
+                str = Uri.UnescapeDataString(hexCode.Replace('+', ' '));
             }
             catch
             {

@@ -82,9 +82,8 @@ namespace YoutubeContentLinksExtractor.Tools
                 {
                     _cookieContainer.Add(key, new CookieContainer());
                 }
+                return _cookieContainer[key];
             }
-
-            return _cookieContainer[key];
         }
 
         public CookieContainer Cookie => GetCookieContainerPerThread();
