@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -71,7 +70,7 @@ namespace YoutubeContentLinksExtractor.Tools
                 Encoding enc = GetEncoding(r);
                 using (var reader = new StreamReader(GetRespStream(r), enc))
                 {
-                    result = (reader.ReadToEnd());
+                    result = reader.ReadToEnd();
                 }
             }
 
@@ -152,7 +151,7 @@ namespace YoutubeContentLinksExtractor.Tools
                         request.UserAgent = collection[key];
                         break;
                     default:
-                        ((NameValueCollection)request.Headers)[key] = collection[key];
+                        request.Headers[key] = collection[key];
                         break;
                 }
             }
