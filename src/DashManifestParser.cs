@@ -10,7 +10,6 @@ namespace YoutubeContentLinksExtractor {
 		public DashManifest Parse(string manifestContent) {
 			if(string.IsNullOrWhiteSpace(manifestContent)) return null;
 			
-			string xmlContent;
 			XmlDocument document = new XmlDocument();
 			// With no resolver, external entities and DTDs referenced by the manifest are not
 			// fetched.
@@ -23,10 +22,8 @@ namespace YoutubeContentLinksExtractor {
 	
 			XmlNode periodNode = document.DocumentElement.FirstChild;
 
-			xmlContent = periodNode.OuterXml;
 			XmlSerializer serializer = new XmlSerializer(typeof(Period));
-			Period period;
-			using (TextReader stringReader = new StringReader(xmlContent))
+			using (TextReader stringReader = new StringReader(periodNode.OuterXml))
 			using (XmlTextReader xrdr = new XmlTextReader(stringReader)) {
 				// With namespaces off, the MPD default namespace is not applied, so element names
 				// match the Period type's unqualified names.
@@ -35,8 +32,7 @@ namespace YoutubeContentLinksExtractor {
 				try {
 					// Only the first period's own XML is read, so just the first period becomes
 					// the manifest; any later periods are ignored.
-					period = serializer.Deserialize(xrdr) as Period;
-					return new DashManifest(period);
+					return new DashManifest(serializer.Deserialize(xrdr) as Period);
 				}
 				catch(Exception) {
 					return null;
